@@ -62,10 +62,11 @@ namespace Install64.Tests
 			string output = Run("/install", src, dst, "-log", log);
 
 			Assert.Contains("Total files: 2 (2 succeeded, 0 failed)", output);
+			string recorded = File.ReadAllText(CspValues);
 			foreach (string f in new[] { "a.txt", "b.dll" })
 			{
 				Assert.Equal("content of " + f, File.ReadAllText(Path.Combine(dst, f)));
-				Assert.Contains("<string>" + Path.Combine(dst, f) + "</string>", File.ReadAllText(CspValues));
+				Assert.Contains("<string>" + Path.Combine(dst, f) + "</string>", recorded);
 			}
 			string logText = File.ReadAllText(log);
 			Assert.Contains("; ---Install64.Install START---", logText);
