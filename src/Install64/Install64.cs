@@ -16,7 +16,7 @@ namespace Install64
 
 	class Program
 	{
-		private const string REG_KEY_602 = @"SOFTWARE\Dalvavia";
+		private const string REG_KEY_DALVAVIA = @"SOFTWARE\Dalvavia";
 		private const string REG_KEY_CSP = @"SOFTWARE\Dalvavia\CSPInstaller";
 		private const string REG_VALUE_FILES = "Files";
 
@@ -344,12 +344,12 @@ namespace Install64
 				}
 				try
 				{
-					using (RegistryKey rk2 = Registry.LocalMachine.OpenSubKey(REG_KEY_602))
+					using (RegistryKey rk2 = Registry.LocalMachine.OpenSubKey(REG_KEY_DALVAVIA))
 					{
 						if (rk2.GetSubKeyNames().Length == 0)
 						{
 							Log("Removing registry key " + rk2.Name + "...");
-							Registry.LocalMachine.DeleteSubKey(REG_KEY_602);
+							Registry.LocalMachine.DeleteSubKey(REG_KEY_DALVAVIA);
 							Log(" OK");
 						}
 						else
