@@ -121,16 +121,16 @@ namespace Install64
 				using (StreamWriter w = File.AppendText(fn))
 				{
 					DateTime now = DateTime.Now;
-					string ms = Process.GetCurrentProcess().Id.ToString();
-					string mspad = "     ";
-					mspad = mspad.Remove(0, ms.Length);
-					string ts = Thread.CurrentThread.ManagedThreadId.ToString();
-					string tspad = "     ";
-					tspad = tspad.Remove(0, ts.Length);
+					string pid = Process.GetCurrentProcess().Id.ToString();
+					string pidpad = "     ";
+					pidpad = pidpad.Remove(0, pid.Length);
+					string tid = Thread.CurrentThread.ManagedThreadId.ToString();
+					string tidpad = "     ";
+					tidpad = tidpad.Remove(0, tid.Length);
 					string line = string.Format("{0}/{1}/{2} {3}:{4}:{5},{6};{7}{8};{9}{10}; {11}\r\n",
 							now.Month.ToString("D2"), now.Day.ToString("D2"), now.Year.ToString("D4"),
 							now.Hour.ToString("D2"), now.Minute.ToString("D2"), now.Second.ToString("D2"), now.Millisecond.ToString("D3"),
-							mspad, ms, tspad, ts, msg);
+							pidpad, pid, tidpad, tid, msg);
 
 					w.Write(line);
 				}
