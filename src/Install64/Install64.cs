@@ -148,8 +148,7 @@ namespace Install64
 			try
 			{
 				#region resolve variables
-				string s = srcDir;
-				if (s.Contains(PARAM_APPDIR))
+				if (srcDir.Contains(PARAM_APPDIR))
 				{
 					Log(" resolving [APPDIR] ...");
 
@@ -158,7 +157,7 @@ namespace Install64
 						string appDir = (string)rk1.GetValue("InstallDir", null);
 						if (appDir != null)
 						{
-							s = s.Replace(PARAM_APPDIR, appDir);
+							srcDir = srcDir.Replace(PARAM_APPDIR, appDir);
 						}
 						else
 						{
@@ -168,7 +167,7 @@ namespace Install64
 				}
 				#endregion
 
-				if (!Directory.Exists(s))
+				if (!Directory.Exists(srcDir))
 				{
 					Log(" ! Source directory does not exist");
 					return result;
@@ -187,11 +186,11 @@ namespace Install64
 				string[] files = null;
 				try
 				{
-					files = Directory.GetFiles(s);
+					files = Directory.GetFiles(srcDir);
 				}
 				catch (Exception ex)
 				{
-					Log(" !failed to get files in folder '" + s + "' : " + ex.Message);
+					Log(" !failed to get files in folder '" + srcDir + "' : " + ex.Message);
 					return result;
 				}
 
