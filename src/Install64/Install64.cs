@@ -221,14 +221,14 @@ namespace Install64
 				{
 					try
 					{
-						string[] l = sb.ToString().Split('\n');
-						if (l.Length > 0)
+						string[] fileList = sb.ToString().Split('\n');
+						if (fileList.Length > 0)
 						{
 							Log(@"Opening registry key SOFTWARE\Dalvavia\CSPInstaller ...");
 							using (RegistryKey rk2 = Registry.LocalMachine.CreateSubKey(REG_KEY_CSP))
 							{
 								Log("Writing file list...");
-								rk2.SetValue(REG_VALUE_FILES, l);
+								rk2.SetValue(REG_VALUE_FILES, fileList);
 								Log(" OK");
 							}
 						}
@@ -306,8 +306,8 @@ namespace Install64
 					int numOk = 0;
 					int numErr = 0;
 
-					string[] l = (string[])rk1.GetValue(REG_VALUE_FILES, new string[] { "" });
-					foreach (string fn in l)
+					string[] fileList = (string[])rk1.GetValue(REG_VALUE_FILES, new string[] { "" });
+					foreach (string fn in fileList)
 					{
 						if (string.IsNullOrEmpty(fn))
 							continue;
